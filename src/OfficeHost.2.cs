@@ -34,79 +34,6 @@ internal partial class OfficeHost : Form
 		Uri parsed;
 		return Uri.TryCreate(uri,UriKind.Absolute,out parsed) && parsed.GetLeftPart(UriPartial.Authority)==Origin;
 	}
-	private async void OnMessage(object sender,CoreWebView2WebMessageReceivedEventArgs e)
-	{
-		string id=null;
-		try
-		{
-			if(!Trusted(e.Source))throw new Exception("The app surface is not trusted.");
-			var message=Cast(Json.DeserializeObject(e.WebMessageAsJson));
-			id=Get(message,"id",null);
-			var kind=Get(message,"kind",""); var body=Cast(message.ContainsKey("payload")?message["payload"]:null);
-			object payload=null;
-			switch(kind)
-			{
-				case "open":payload=PickOpen();break;
-				case "import":payload=await Import(body);break;
-				case "save":payload=Margin?await Task.Run<object>(delegate(){return BeginWrite(body);}):BeginOpaque(Get(body,"json",""),Get(body,"path",null));break;
-				case "saveAs":payload=await Task.Run<object>(delegate(){return BeginWrite(body);});break;
-				case "export":payload=await Task.Run<object>(delegate(){return BeginWrite(body);});break;
-				case "readOpaque":payload=BeginRead(Get(body,"path",null),body.ContainsKey("payload")&&Convert.ToInt64(body["payload"])==1);break;
-				case "readChunk":payload=await Task.Run<object>(delegate(){return ReadChunk(body);});break;
-				case "writeChunk":payload=await Task.Run<object>(delegate(){return WriteChunk(body);});break;
-				case "finishWrite":payload=await Task.Run<object>(delegate(){return FinishWrite(body);});break;
-				case "showPrint":payload=null;break;
-				case "printFile":{var printKind=Get(body,"kind","");if(printKind=="text")payload=await PrintText(body);else if(printKind=="sheet")payload=await PrintSheet(body);else throw new Exception("Unknown print request.");break;}
-				case "pdfWindowFile":await PdfWindowFile(Get(body,"path",null));payload=null;break;
-				case "base64":payload=await Task.Run<object>(delegate(){var p=Get(body,"path",null);var bytes=File.ReadAllBytes(p);if(bytes.Length>MaxFile)throw new Exception("That file is larger than the workbook file limit.");return Convert.ToBase64String(bytes);});break;
-				case "copyHtml":
-					await Task.Run((Action)delegate(){
-						if(string.IsNullOrEmpty(Get(body,"html","")))throw new Exception("Nothing is selected.");
-						for(int i=0;i<8;i++){try{Clipboard.SetDataObject(new DataObject(DataFormats.Html,ClipboardHtml(Get(body,"html",""))),true);return;}catch{Thread.Sleep(40);}}
-						throw new Exception("The clipboard is busy. Try copying again.");
-					});
-					payload=null;break;
-				case "command":await Command(Get(body,"command",""));payload=null;break;
-				case "EditCommand":await EditCommand(Get(body,"command",""));payload=null;break;
-				case "holdFile":HoldingFile=HoldRequested(body);ApplyFileHold();if(HoldingFile)this.BeginInvoke((Action)NoteHoldSmoke,new object[0]);payload=null;break;
-				case "receiveReady":
-					DoubleBuffered=true;
-					try{await OpenPending();}catch{PendingFiles.Clear();}
-					payload=null;break;
-				case "boot":payload=new{path=BootPath?.Replace('\\','/'),data=BootDocument};Attention.Stop();break;
-				case "scriptFolder":payload=await ChooseScriptFolder();break;
-				case "copyText":await Task.Run((Action)delegate(){if(string.IsNullOrEmpty(Get(body,"text","")))throw new Exception("Nothing is selected.");for(int i=0;i<8;i++){try{Clipboard.SetText(Get(body,"text",""));return;}catch{Thread.Sleep(40);}}throw new Exception("The clipboard is busy. Try copying again.");});payload=null;break;
-				case "listBackups":
-					if(Margin)throw new Exception("Margin autosaves belong to its document service.");
-					payload=await Task.Run<object>(delegate(){var directory=Path.Combine(DataFolder,"Backups");var books=Directory.Exists(directory)?new DirectoryInfo(directory).GetFiles("*.cellblock").Where(f=>(f.Attributes&FileAttributes.ReparsePoint)==0).Take(24).Select(f=>new{path=f.FullName,name=f.Name,modifiedMs=(long)(f.LastWriteTimeUtc-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalMilliseconds,bytes=f.Length}).ToArray():new object[0];return(object)new{directory=directory,books=books};});break;
-				case "installUpdate":
-					if(Smoke!=null)throw new Exception("The update helper is unavailable during tests.");
-					{var temporary=Path.Combine(Path.GetTempPath(),"cellblock-update-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(Path.Combine(Root,"CELLBLOCK.Installer.exe"),temporary);
-					Process.Start(new ProcessStartInfo{FileName=temporary,WorkingDirectory=Path.GetDirectoryName(temporary),UseShellExecute=false});
-					payload=null;break;}
-				case "setOpenWith":if(Smoke!=null)payload=true;else{RegisterOpenWith();payload=true;}break;
-				default:throw new Exception("Unknown request.");
-			}
-			Post(id,true,payload);
-		}
-		catch(Exception error){Post(id,false,error.Message??"The workbook was not saved.");}
-	}
-	private Task<object> Request(Dictionary<string,object> b)
-	{
-		string id=Guid.NewGuid().ToString();var done=new TaskCompletionSource<object>();
-		EventHandler<CoreWebView2WebMessageReceivedEventArgs> receive=null;
-		receive=delegate(object s,CoreWebView2WebMessageReceivedEventArgs e){
-			try{var response=Cast(Json.DeserializeObject(e.WebMessageAsJson));string result=Get(response,"result","");if(result!="boot"&&result!="open"&&result!="chooseScriptFolder")return;
-				View.CoreWebView2.WebMessageReceived-=receive;b["id"]=id;done.SetResult(b);}
-			catch(Exception error){View.CoreWebView2.WebMessageReceived-=receive;done.SetException(error);}
-		};
-		View.CoreWebView2.WebMessageReceived+=receive;
-		Attention.Start(1000,900);
-		Activate();try{TopMost=true;Activate();}catch{}
-		SetForegroundWindow(Handle);this.Select();
-		Post("user-open",true,b);
-		return done.Task;
-	}
 	private static bool HoldRequested(IDictionary<string,object> body)
 	{
 		object value;return body.TryGetValue("on",out value)&&value is bool&&(bool)value;
@@ -264,7 +191,7 @@ internal partial class OfficeHost : Form
 			return(object)new{saved=true,warning=saveWarning?"Workbook library saved. Startup setting was not changed.":cleanupWarning};
 		},TaskScheduler.FromCurrentSynchronizationContext());
 	}
-	private Task PdfWindowFile(string path)
+	private Task PdfWindowFileUntilLoaded(string path)
 	{
 		foreach(var transfer in Transfers.Values)
 			if(transfer.Reading&&transfer.Path.Equals(path,StringComparison.OrdinalIgnoreCase))
@@ -323,50 +250,17 @@ internal partial class OfficeHost : Form
 		if(!(Margin?new[]{".margin",".json",".docx",".docm",".dotx",".doc",".dot",".rtf",".odt",".ott",".pages",".pdf",".html",".htm",".xhtml",".md",".markdown",".epub",".wpd",".wps",".fountain",".fdx",".txt"}.Contains(extension):new[]{".cellblock",".xlsx",".csv",".tsv"}.Contains(extension)))throw new Exception("This file type cannot be opened in "+AppName+".");
 		return BeginRead(path,true);
 	}
-	private async Task<object> Import(object payload)
-	{
-		var body=Cast(payload);string path=Get(body,"path",null);string destination;
-		using(var dialog=new SaveFileDialog{Title="Import from Excel",FileName=Path.GetFileNameWithoutExtension(path)+".cellblock",Filter="Workbook|*.cellblock",OverwritePrompt=true})
-			if(dialog.ShowDialog(this)!=DialogResult.OK)return new{ok=false};
-			else destination=dialog.FileName;
-		return await Task.Run<object>(delegate(){var array=File.ReadAllBytes(path);string text=Get(body,"sheet","SheetJS.min.js");string source=Encoding.UTF8.GetString(array);var script=source.Replace("console.warn(","(function(){})(");var module="var module={exports:{}},exports=module.exports;"+script+";window.CellblockWorkbookFormats=module.exports;";var xlsx=Get(body,"format","xlsx")=="xlsx";string scope=text.StartsWith("https://")?text.Substring("https://".Length).Split('/')[0].ToLowerInvariant():"";bool local=text.StartsWith("./")&&text.IndexOf("\\")<0&&text.IndexOfAny(new[]{'?','#'})<0;if(script.Length>initialScript||!(local||(text.StartsWith("https://")&&text.IndexOf("@")<0&&(scope=="esm.sh"||scope=="cdn.sheetjs.com"))))throw new Exception("The trusted import program could not be displayed.");Func<string,string>h=n=>BitConverter.ToString(new SHA512Managed().ComputeHash(Encoding.ASCII.GetBytes(n))).Replace("-","").ToLowerInvariant();var word="d934d004b63561ccde5d1a880cfc5b1047aa2b490f9a971ea3ac2bcce79493373159b74ed2048f2831cb109b729553c58ff009fc323b58ff464effd1d5ccc2e6";var pinned="abb26da46bb1c21aa2c60cb9fe56cd5b8d281da81272984fbed8bf8d4ba4e3de9bc4e52c8522d757c7369d06f95e46afffccb805bda0d7725088aeb6beef6b67";if(h(source)!=(xlsx?pinned:word))throw new Exception("The trusted import program changed. Restart "+AppName+" and try again.");var types=Type.EmptyTypes;var bridge=Type.GetType("CellblockFormats", false);var loader=bridge==null?(ResolveEventHandler)LoadScript:null;if(bridge==null)AppDomain.CurrentDomain.AssemblyResolve+=loader;try{types=bridge!=null?new[]{typeof(object),typeof(double),typeof(byte[])}:(dynamic)Json.DeserializeObject(ScriptHost.Request("typesJSON",string.Join(",",Enum.GetNames(typeof(ScriptHost.Type))),""));return LoadImportedWorkbook(bridge,xlsx,array,types,destination);}finally{if(loader!=null)AppDomain.CurrentDomain.AssemblyResolve-=loader;try{if(bridge!=null){bridge.GetMethod("Reset").Invoke(null,new object[0]);}else{Transfers.Clear();if(ScriptHost.loaded&&ScriptHost.workbookObject!=IntPtr.Zero){var prop=Marshal.GetIDispatchForObject(ScriptHost.GetGlobal().workbook);var id=Marshal.GetIDispatchForObject(ScriptHost.cellblock);InvokeId(id,0x130,InvokeKind.PropertyPut,new[]{prop},new[]{new VarArg{vt=0x4009,val=ScriptHost.workbookObject}},new[]{true},null);Marshal.Release(prop);Marshal.Release(id);Marshal.Release(ScriptHost.workbookObject);ScriptHost.workbookObject=IntPtr.Zero;}ScriptHost.Request("holds","");}}catch{ScriptHost.loaded=false;}}});
-	}
-	private async Task<object> EvaluatePromise(string expression)
-	{
-		return await View.ExecuteScriptAsync("(function(){try{return Promise.resolve("+expression+").then(function(result){return JSON.stringify({ok:true,result:String(result==null?'':result)});},function(error){return JSON.stringify({ok:false,error:String((error&&error.message)||error||'The sheet did not finish refreshing.')});});}catch(error){return Promise.resolve(JSON.stringify({ok:false,error:String((error&&error.message)||error||'The sheet did not finish refreshing.')}));}})()")
-			.ContinueWith(async delegate(Task<string> task)
-			{
-				return (object)Cast(Json.DeserializeObject(Json.Deserialize<string>(await task)));
-			}).Unwrap();
-	}
-	private async Task<bool> Flush()
-	{
-		var result=Cast(Json.DeserializeObject(await View.ExecuteScriptAsync("new Promise(function(resolve){window.cellblockFlush=function(result){resolve(result);};void 0})")));
-		return (bool)result["ok"];
-	}
-	private async Task EditCommand(string command)
-	{
-		var ready=await EvaluatePromise("(function(){var button=document.querySelector('[data-action=\""+command+"\"]');return button&&!button.disabled?'yes':'no';})()");
-		if(Get(ready,"result","")!="yes")throw new Exception("That editing action is unavailable.");
-		if(Get(ready,"ok","")!="true")throw new Exception(Get(ready,"error",""));
-		await View.ExecuteScriptAsync("(function(){var focused=document.activeElement;var picture=!!(focused&&(focused.isContentEditable||focused.value!=null));window.cellblockCommandActive=false;document.querySelector('[data-action=\""+command+"\"]').click();if(picture&&document.activeElement==focused)window.cellblockCommandActive=true;if(window.cellblockCommandActive)window.cellblockFlush=function(){window.cellblockCommandActive=false;delete window.cellblockFlush;};})()");
-		if(!await Flush())throw new Exception("That editing action could not be finished.");
-		if(command=="paste")Native("paste","true");
-		if(!(bool)Cast(Json.DeserializeObject(await View.ExecuteScriptAsync("(function(){var active=window.cellblockCommandActive;window.cellblockCommandActive=false;return JSON.stringify(active);})()"))))
-			throw new Exception("The native picture control did not disappear.");
-	}
 	private static string ClipboardHtml(string fragment)
 	{var before="<html><body><!--StartFragment-->";var after="<!--EndFragment--></body></html>";var header="Version:1.0\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n";var start=Encoding.UTF8.GetByteCount(string.Format(header,0,0,0,0));var startFragment=start+Encoding.UTF8.GetByteCount(before);var endFragment=startFragment+Encoding.UTF8.GetByteCount(fragment);return string.Format(header,start,endFragment+Encoding.UTF8.GetByteCount(after),startFragment,endFragment)+before+fragment+after;}
 	private async Task Command(string command)
 	{
 		var clipboard=new[]{"copy","cut","paste"}.Contains(command);
-		var ready=await EvaluatePromise("(function(){var button=document.querySelector('[data-action=\""+command+"\"]');if(!button||button.disabled)return'no';var selected=window.getSelection();if(!"+(clipboard?"true":"selected!=null && selected.rangeCount!=0 && !selected.isCollapsed && String(selected).length!=0 || typeof CBGridCopyRange=='function' && CBGridCopyRange()!=null")+")return'empty';return'yes';})()");
-		if(Get(ready,"result","")!="yes")throw new Exception("That action is unavailable.");
-		if(Get(ready,"ok","")!="true")throw new Exception(Get(ready,"error",""));
+		var ready=await EvaluatePromise("(function(){var button=document.querySelector('[data-action=\""+command+"\"]');if(!button||button.disabled)return'no';var selected=window.getSelection();if(!"+(clipboard?"selected!=null && selected.rangeCount!=0 && !selected.isCollapsed && String(selected).length!=0 || typeof CBGridCopyRange=='function' && CBGridCopyRange()!=null":"true")+")return'empty';return'yes';})()");
+		if(!Equals(ready,"yes"))throw new Exception("That action is unavailable.");
 		await View.ExecuteScriptAsync("document.querySelector('[data-action=\""+command+"\"]').click()");
 		if(!await Flush())throw new Exception("That action could not be finished.");
 	}
-	private Task<object> ChooseScriptFolder()
+	private Task<object> ChooseAutomationScriptFolder()
 	{
 		using(var dialog=new FolderBrowserDialog{Description="Choose a folder containing an automation script.",ShowNewFolderButton=false})
 		{
@@ -381,34 +275,6 @@ internal partial class OfficeHost : Form
 			return Task.FromResult<object>(result);
 		}
 	}
-	private async Task<byte[]> CapturePrintPdf()
-	{
-		var root=Path.Combine(DataFolder,"Print");Directory.CreateDirectory(root);
-		var temporary=Path.Combine(root,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(temporary);
-		var output=Path.Combine(temporary,"document.pdf");
-		{
-			var browser=ChromiumBrowserPath();
-			var window=new PrintBridgeWindow();var done=new TaskCompletionSource<byte[]>();
-			window.FormClosed+=delegate(object s,FormClosedEventArgs e){if(!done.Task.IsCompleted)done.TrySetException(new Exception("PDF preparation was cancelled."));};
-			bool exited=false;Process arguments=null;
-			var timeoutTimer=new System.Windows.Forms.Timer();
-			EventHandler exitHandler=delegate(object sender,EventArgs args){if(done.Task.IsCompleted){exited=true;window.Close();return;}exited=true;if(browser==null){window.Close();done.TrySetException(new Exception("PDF export needs Microsoft Edge or Google Chrome. Install Chromium-browser and try again."));return;}if(!File.Exists(output)||new FileInfo(output).Length<=0){window.Close();done.TrySetException(new Exception("The print engine did not create a PDF. The file was not printed.")); return;}try{var readTarget=Path.Combine(temporary,"document.read.pdf");File.Copy(output,readTarget);var read=new FileStream(readTarget,FileMode.Open,FileAccess.Read,FileShare.Read);var first=new byte[4];var read0=read.Read(first,0,4);if(read0<4||first[0]!=37||first[1]!=80||first[2]!=68||first[3]!=70){read.Dispose();try{File.Delete(readTarget);}catch{}window.Close();done.TrySetException(new Exception("The print engine produced an unreadable PDF. The file was not printed."));return;}if(read.Length>75*1024*1024){read.Dispose();try{File.Delete(readTarget);}catch{}window.Close();done.TrySetException(new Exception("The exported PDF is larger than the print size limit."));return;}var copy=new byte[read.Length];read.Seek(0,SeekOrigin.Begin);int offset=0;while(offset<copy.Length){int count=read.Read(copy,offset,copy.Length-offset);if(count<=0){throw new Exception("The PDF file could not be opened for printing.");}offset+=count;}read.Dispose();try{File.Delete(readTarget);}catch{}var sanitized=SanitizePrintPdf(copy);if(Get(A,"kind","")=="text"){try{Directory.Delete(temporary,true);}catch{}window.Close();done.TrySetResult(sanitized);return;}string path=Path.Combine(temporary,"print-review.pdf");File.WriteAllBytes(path,sanitized);ShowPrintWindowOnSeparateStackAsync(path,temporary).ContinueWith(showTask=>{if(showTask.IsFaulted){done.TrySetException(showTask.Exception.GetBaseException());}else{TryAsync(delegate(){return Task.Delay(5000);}).ContinueWith(delegate(Task cleanup){try{Directory.Delete(temporary,true);}catch{}},TaskScheduler.FromCurrentSynchronizationContext());done.TrySetResult(null);}},TaskScheduler.FromCurrentSynchronizationContext());}catch(Exception error){window.Close();done.TrySetException(error);}};			try
-			{
-				timeoutTimer.Interval=90000;timeoutTimer.Tick+=delegate(object s,EventArgs e){timeoutTimer.Stop();if(exited)return;try{if(arguments!=null)arguments.Kill();}catch{}window.Close();done.TrySetException(new Exception("Export took too long, so the saved files are intact."));};
-				arguments=new Process{EnableRaisingEvents=true};arguments.Exited+=exitHandler;
-				arguments.StartInfo.FileName=browser;
-				arguments.StartInfo.Arguments="--headless=new --disable-gpu --disable-extensions --no-pdf-header-footer --hide-scrollbars --print-to-pdf=\""+output+"\" "+"\"data:text/html;charset=utf-8;base64,"+Convert.ToBase64String(new UTF8Encoding(false,true).GetBytes(Get(A,"html","")))+"\"";
-				arguments.StartInfo.UseShellExecute=false;arguments.StartInfo.CreateNoWindow=true;arguments.StartInfo.RedirectStandardError=true;
-				timeoutTimer.Start();arguments.Start();
-				object exited2=null;
-				var startupTimer=new System.Windows.Forms.Timer();startupTimer.Interval=500;startupTimer.Tick+=delegate(object s,EventArgs e){startupTimer.Stop();if(!exited&&!done.Task.IsCompleted)try{exited2=exited;exited2=arguments.HasExited;}catch{}exited2=exited|((bool)exited2);if(!(bool)exited2){try{exited2=((Process)arguments).HasExited;exited2=exited|((bool)exited2);}catch{exited2=exited;}}if((bool)exited2){done.TrySetException(new Exception("The print engine exited before creating a PDF. The file was not printed."));}return;};startupTimer.Start();
-			}
-			catch(Exception error)
-			{
-				try{if(arguments!=null){arguments.Kill();arguments.Dispose();}}catch{}window.Close();done.TrySetException(new Exception("PDF export needs Microsoft Edge or Google Chrome. Install Chromium-browser and try again."));
-			}
-			return await done.Task;}
-	}
 	private Task PdfWindow(byte[] pdf)
 	{
 		var folder=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N"));Directory.CreateDirectory(folder);
@@ -416,7 +282,7 @@ internal partial class OfficeHost : Form
 		var stream=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);
 		try{stream.Write(pdf,0,pdf.Length);stream.Flush(true);}
 		finally{stream.Dispose();}
-		return PdfWindowFile(path);
+		return PdfWindowFileUntilLoaded(path);
 	}
 	private async void OnClosing(object sender,FormClosingEventArgs e)
 	{
@@ -436,21 +302,6 @@ internal partial class OfficeHost : Form
 		BeginInvoke((Action)async delegate(){try{await OpenPending();}catch{PendingFiles.Clear();}});
 		message.Result=(IntPtr)1;return true;
 	}
-	private async Task OpenPending()
-	{
-		int attempts=0;
-		while(PendingFiles.Count>0)
-		{
-			if(Closing||Transfers.Values.Any(t=>t.Reading))return;
-			attempts=attempts+1;if(attempts>14){PendingFiles.Clear();return;}
-			string pending=PendingFiles.Peek();
-			bool loaded=false;try{var response=await Request(new Dictionary<string,object>{{"kind",Margin?"openDocument":"open"},{"payload",new Dictionary<string,object>{{"path",pending}}}});
-			loaded=(bool)Cast(response)["ok"];}
-			catch{loaded=false;}
-			if(loaded)PendingFiles.Dequeue();
-			else if(!Closing){attempts++;if(attempts>14)PendingFiles.Clear();return;}
-		}
-	}
 	private static void RegisterOpenWith()
 	{
 		string command=Path.Combine(Root,Margin?"Margin Next.exe":"CELLBLOCK.exe");
@@ -464,6 +315,13 @@ internal partial class OfficeHost : Form
 		using(var key=Registry.CurrentUser.CreateSubKey(@"Software\Classes\"+extension+@"\OpenWithProgids"))key.SetValue(progId,new byte[0],RegistryValueKind.None);
 		SHChangeNotify(0x08000000,0,IntPtr.Zero,IntPtr.Zero);
 	}
+	private string BootDocument,BootPath,RecentFile;
+	private readonly Dictionary<Guid,ChildForm> PrintWindows=new Dictionary<Guid,ChildForm>();
+	private sealed class ChildForm{public Func<bool> Exists;}
+	private void RememberRecent(string path){RecentFile=path;}
+	private void Show(string text){MessageBox.Show(this,text,AppName);}
+	private void Post(object id,bool ok,object payload){View.CoreWebView2.PostWebMessageAsJson(ToJson(ok?(object)new{id=id,value=payload}:new{id=id,error=payload}));}
+	private Task<bool> MaybeClose(){return Flush();}
 	private static bool Inside(string path,string parent)
 	{
 		return path.Equals(parent,StringComparison.OrdinalIgnoreCase)||path.StartsWith(parent.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase);

@@ -132,17 +132,6 @@ partial class OfficeHost:Form{
  /// </summary>
  static void OnNewWindowRequested(object s,CoreWebView2NewWindowRequestedEventArgs e){e.Handled=true;}
  static void OnPermissionRequested(object s,CoreWebView2PermissionRequestedEventArgs e){e.State=CoreWebView2PermissionState.Deny;}
- async void OnWebNavigationCompleted(object s,CoreWebView2NavigationCompletedEventArgs e){
-  // In smoke mode a failed load saves a PNG preview, ignoring capture errors, then throws with the
-  // error status and screenshot path.
-  if(!e.IsSuccess&&Smoke!=null){
-   var screenshot=Path.Combine(Smoke,"navigation-failure.png");
-   try{using(var stream=new FileStream(screenshot,FileMode.Create,FileAccess.Write,FileShare.None))await View.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,stream);}catch{}
-   throw new Exception("Smoke page failed to load: "+e.WebErrorStatus+". Screenshot: "+screenshot);
-  }
-  if(!e.IsSuccess){MessageBox.Show(this,AppName+" could not load its local editing component.",AppName);CloseAllowed=true;Close();return;}
-  // RunSmoke runs only after a successful load; its failures are handled like startup failures.
-  try{if(Smoke!=null)await RunSmoke();}catch(Exception exception){Log.WriteLine(exception);if(Smoke!=null)File.WriteAllText(Path.Combine(Smoke,"host-fatal.txt"),exception.ToString());MessageBox.Show(this,exception.Message,AppName);CloseAllowed=true;Close();}}
  /// <summary>
  /// Any non-string value, including null, yields null instead of throwing.
  /// </summary>

@@ -103,7 +103,7 @@ partial class OfficeHost : Form {
       if (m.ContainsKey("feedbackRequest")) return;
       id = Convert.ToInt64(m["id"]);
       var body = (Dictionary<string, object>)m["body"];
-      object v = await Request(body);
+      object v = await NativeCommand(body);
       View.CoreWebView2.PostWebMessageAsJson(ToJson(new { id = id, value = v }));
     } catch(Exception ex) { Log.WriteLine(ex); View.CoreWebView2.PostWebMessageAsJson(ToJson(new { id = id, error = ex.Message })); }
   }

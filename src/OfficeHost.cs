@@ -290,17 +290,17 @@ internal partial class OfficeHost : Form {
         var strip = new MenuStrip();
         var file = new ToolStripMenuItem("&File"); strip.Items.Add(file);
         Add(file,"&New",Keys.Control|Keys.N,()=>Command("new"));
-        // The chosen name is serialized with ToJson so backslashes and quotes survive as a script
-        // string literal, and the call only runs when window.margin exists.
+        // Margin gets the chosen name serialized with ToJson so backslashes and quotes survive as a
+        // script string literal; CELLBLOCK hands the file to the page as pending files are.
         Add(file,"&Open…",Keys.Control|Keys.O,async delegate{
             using(var dialog=new OpenFileDialog()){
                 dialog.Filter=Margin?"Margin files (*.csv;*.margin.json)|*.csv;*.margin.json|All supported files (*.csv;*.tsv;*.margin.json)|*.csv;*.tsv;*.margin.json":"CSV files (*.csv)|*.csv|Text files (*.tsv;*.txt)|*.tsv;*.txt|All supported files (*.csv;*.tsv;*.txt)|*.csv;*.tsv;*.txt";
-                if(dialog.ShowDialog(this)==DialogResult.OK){ if(Margin)ReclaimFileHold();await View.CoreWebView2.ExecuteScriptAsync("window.margin && margin.takeOpenFile("+ToJson(dialog.FileName)+")");}
+                if(dialog.ShowDialog(this)==DialogResult.OK){ if(!Margin){await Import(ReadOpen(dialog.FileName));return;} ReclaimFileHold();await View.CoreWebView2.ExecuteScriptAsync("window.margin && margin.takeOpenFile("+ToJson(dialog.FileName)+")");}
             }
         });
         // The hold is reclaimed only after the save command has completed.
         Add(file,"Save",Keys.Control|Keys.S,async delegate{ await Command("save"); if(Margin)ReclaimFileHold();});
-        Add(file,"Save a &copy…",Keys.Control|Keys.Shift|Keys.S,()=>Command("save"));
+        Add(file,"Save a &copy…",Keys.Control|Keys.Shift|Keys.S,()=>Command("export"));
         Add(file,"&Print…",Keys.Control|Keys.P,()=>Command("print"));
         // Returns a completed task because Add expects an asynchronous action.
         Add(file,"Show writing folder",Keys.None,delegate{ Process.Start(new ProcessStartInfo("explorer.exe",Quote(DataFolder)){UseShellExecute=true}); return Task.FromResult(0); });
@@ -315,9 +315,9 @@ internal partial class OfficeHost : Form {
         // Close goes through the FormClosing handler, which can still cancel it.
         Add(file,"Close",Keys.Alt|Keys.F4,delegate{Close();return Task.FromResult(0);});
         var edit = new ToolStripMenuItem("&Edit"); strip.Items.Add(edit);
-        // Each name is lower-cased before EditCommand, so SelectAll becomes selectall; only Undo
+        // Each name is lower-cased before Menu, so SelectAll becomes selectall; only Undo
         // and Redo get shortcuts, and each lambda captures its own loop value.
-        foreach(string command in new[]{"Undo","Redo","Cut","Copy","Paste","SelectAll"}) Add(edit,command=="SelectAll"?"Select all":command,command=="Undo"?Keys.Control|Keys.Z:command=="Redo"?Keys.Control|Keys.Y:Keys.None,()=>EditCommand(command.ToLowerInvariant()));
+        foreach(string command in new[]{"Undo","Redo","Cut","Copy","Paste","SelectAll"}) Add(edit,command=="SelectAll"?"Select all":command,command=="Undo"?Keys.Control|Keys.Z:command=="Redo"?Keys.Control|Keys.Y:Keys.None,()=>Menu(command.ToLowerInvariant()));
         // The optional call makes Find a no-op when the page has no matching control.
         Add(edit,"Find",Keys.Control|Keys.F,()=>View.CoreWebView2.ExecuteScriptAsync("document.querySelector("+ToJson(Margin?"[data-action=find]":"[data-office=find]")+")?.click()"));
         // Setting MainMenuStrip lets the form route the menu shortcut keys to this strip.
