@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Web.Script.Serialization;
+
+/// <summary>Runs the built program as a user would in a smoke run, under the test's display.</summary>
+static class Program
+{
+    static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+    internal static readonly string Folder = Path.GetFullPath(Path.Combine(BaseDir, "..", "..", "..", "..", "..", "src", "bin", Path.GetFileName(Path.GetDirectoryName(BaseDir)), "net48"));
+
+    internal static string NewFolder(string name) { var folder = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
+
+    internal static int Run(string folder, string arguments, IDictionary<string, string> environment = null, int seconds = 60)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, AppName(folder)) + "\" " + arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        if (environment != null) foreach (var pair in environment) start.EnvironmentVariables[pair.Key] = pair.Value;
+        using (var process = Process.Start(start))
+        {
+            process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException("The program did not end: " + arguments); }
+            return process.ExitCode;
+        }
+    }
+
+    static string AppName(string folder) { return File.Exists(Path.Combine(folder, "Margin Next.exe")) ? "Margin Next.exe" : "CELLBLOCK.exe"; }
+
+    /// <summary>Runs the script in the page of a smoke run in smoke and returns native-result.json.</summary>
+    internal static Dictionary<string, object> Smoke(string smoke, string script, string folder = null, IDictionary<string, string> environment = null)
+    {
+        var file = Path.Combine(NewFolder("script"), "test.js");
+        File.WriteAllText(file, script + "\nawait officeNativeTest.quit();");
+        File.Delete(Path.Combine(smoke, "native-result.json"));
+        Run(folder ?? Folder, "--smoke \"" + smoke + "\" --script \"" + file + "\"", environment);
+        var result = Path.Combine(smoke, "native-result.json");
+        if (!File.Exists(result)) throw new Exception("No result. " + Read(smoke, "host-fatal.txt") + Read(smoke, "test-fatal.txt") + Read(smoke, "host.log"));
+        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(result));
+    }
+
+    static string Read(string folder, string name) { var path = Path.Combine(folder, name); return File.Exists(path) ? name + ": " + File.ReadAllText(path) + "\n" : ""; }
+}
