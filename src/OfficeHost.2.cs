@@ -312,7 +312,8 @@ internal partial class OfficeHost : Form
 			using(var shell=key.CreateSubKey(@"shell\open\command"))shell.SetValue("",Quote(command)+" \"%1\"");
 		}
 		foreach(string extension in Margin?new[]{".margin",".docx",".docm",".dotx",".doc",".dot",".rtf",".odt",".ott",".pages",".pdf",".html",".htm",".xhtml",".md",".markdown",".epub",".wpd",".wps",".fountain",".fdx",".txt"}:new[]{".cellblock",".xlsx",".csv",".tsv"})
-		using(var key=Registry.CurrentUser.CreateSubKey(@"Software\Classes\"+extension+@"\OpenWithProgids"))key.SetValue(progId,new byte[0],RegistryValueKind.None);
+		// Mono's file-backed registry has no REG_NONE, so there the empty value is stored as binary.
+		using(var key=Registry.CurrentUser.CreateSubKey(@"Software\Classes\"+extension+@"\OpenWithProgids"))key.SetValue(progId,new byte[0],Type.GetType("Mono.Runtime")==null?RegistryValueKind.None:RegistryValueKind.Binary);
 		SHChangeNotify(0x08000000,0,IntPtr.Zero,IntPtr.Zero);
 	}
 	private string BootDocument,BootPath,RecentFile;

@@ -76,6 +76,8 @@ namespace Microsoft.Web.WebView2.Core
             var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run", "--hide-scrollbars" };
             if (!string.IsNullOrWhiteSpace(arguments)) args.AddRange(arguments.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             var chromium = System.Environment.GetEnvironmentVariable("WEBVIEW2_CHROMIUM") ?? "/usr/bin/chromium";
+            // A Chromium that was killed with its window leaves its lock behind; the host runs one window per data folder.
+            try { File.Delete(Path.Combine(userDataFolder, "Chromium", "SingletonLock")); } catch { }
             return Puppeteer.LaunchAsync(new LaunchOptions { ExecutablePath = chromium, Headless = true, UserDataDir = Path.Combine(userDataFolder, "Chromium"), Args = args.ToArray(), DefaultViewport = null }).ContinueWith(t =>
             {
                 var started = t.Result;

@@ -12,15 +12,19 @@ static class Program
 
     internal static string NewFolder(string name) { var folder = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
 
-    internal static int Run(string folder, string arguments, IDictionary<string, string> environment = null, int seconds = 60)
+    /// <summary>Runs the program with the arguments and returns its exit code and standard error.</summary>
+    internal static (int code, string errors) Run(string folder, string arguments, IDictionary<string, string> environment = null, int seconds = 60)
     {
-        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, AppName(folder)) + "\" " + arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, AppName(folder)) + "\" " + arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = NewFolder("work") };
         if (environment != null) foreach (var pair in environment) start.EnvironmentVariables[pair.Key] = pair.Value;
         using (var process = Process.Start(start))
         {
+            var errors = new System.Text.StringBuilder();
+            process.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
             process.BeginOutputReadLine(); process.BeginErrorReadLine();
             if (!process.WaitForExit(seconds * 1000)) { process.Kill(); throw new TimeoutException("The program did not end: " + arguments); }
-            return process.ExitCode;
+            process.WaitForExit();
+            lock (errors) return (process.ExitCode, errors.ToString());
         }
     }
 
