@@ -150,3 +150,45 @@ grid.addEventListener('paste', e => {
   render(); grid.focus();
   window.cellblockReady = true;
 })();
+
+// Live data: one RTD topic at a time, polled once a second until it ends.
+let rtdToken = null, rtdTimer = null;
+const rtdShow = answer => { document.getElementById('rtdValue').textContent = 'error' in answer ? answer.error : String(answer.value); };
+async function rtdStop() {
+  clearInterval(rtdTimer); rtdTimer = null;
+  if (rtdToken) { const token = rtdToken; rtdToken = null; await officeNative({ type: 'stopRTD', token }); }
+}
+document.getElementById('rtdStart').addEventListener('click', async () => {
+  try {
+    await rtdStop();
+    const answer = await officeNative({ type: 'startRTD', program: document.getElementById('rtdProgram').value, server: '', topics: document.getElementById('rtdTopics').value.split(',').map(t => t.trim()) });
+    rtdToken = answer.token; rtdShow(answer);
+    rtdTimer = setInterval(async () => {
+      for (const update of await officeNative({ type: 'refreshRTD' }))
+        if (update.token === rtdToken) { if (update.disconnected) { rtdToken = null; rtdStop(); say('The live data source disconnected.'); } else rtdShow(update); }
+    }, 1000);
+  } catch (error) { say(error.message); }
+});
+document.getElementById('rtdStop').addEventListener('click', () => rtdStop().catch(error => say(error.message)));
+
+// Feedback, kept by the host in its FeedbackReports folder when it marks this page.
+const feedbackWaiting = new Map();
+chrome.webview.addEventListener('message', event => {
+  const reply = event.data;
+  if (!reply || !feedbackWaiting.has(reply.feedbackReply)) return;
+  const { resolve, reject } = feedbackWaiting.get(reply.feedbackReply);
+  feedbackWaiting.delete(reply.feedbackReply);
+  if ('error' in reply) reject(new Error(reply.error)); else resolve(reply.value);
+});
+const feedback = report => new Promise((resolve, reject) => { const id = crypto.randomUUID(); feedbackWaiting.set(id, { resolve, reject }); chrome.webview.postMessage({ feedbackRequest: id, report }); });
+async function listFeedback() {
+  const list = document.getElementById('feedbackList'); list.innerHTML = '';
+  for (const report of (await feedback({})).reports) { const item = document.createElement('li'); item.textContent = report.kind + (report.name ? ' · ' + report.name : '') + ' · ' + report.at + ': ' + report.message; list.append(item); }
+}
+document.getElementById('feedbackSend').addEventListener('click', async () => {
+  try {
+    await feedback({ kind: document.getElementById('feedbackKind').value, name: document.getElementById('feedbackName').value, message: document.getElementById('feedbackText').value });
+    document.getElementById('feedbackText').value = ''; await listFeedback(); say('Feedback saved.');
+  } catch (error) { say(error.message); }
+});
+if (window.suiteFeedbackDesktop) { document.getElementById('feedback').hidden = false; listFeedback().catch(error => say(error.message)); }
