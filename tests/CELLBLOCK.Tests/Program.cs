@@ -10,6 +10,8 @@ static class Program
     static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
     internal static readonly string Folder = Path.GetFullPath(Path.Combine(BaseDir, "..", "..", "..", "..", "..", "src", "bin", Path.GetFileName(Path.GetDirectoryName(BaseDir)), "net48"));
 
+    internal static readonly string MarginFolder = Path.Combine(Path.GetDirectoryName(Folder), "MarginNext");
+
     internal static string NewFolder(string name) { var folder = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
 
     /// <summary>Runs the program with the arguments and returns its exit code and standard error.</summary>
