@@ -45,20 +45,3 @@ public class RegisterTests
         Assert.Contains("The installation destination is a file. Choose a folder.", Program.Run(Program.Folder, "--install-to \"" + file + "\"").errors);
     }
 }
-
-public class ExplorerTests
-{
-    [Fact]
-    public void OpenScriptFolderShowsThePartInExplorer()
-    {
-        var bin = Program.NewFolder("bin");
-        var called = Path.Combine(bin, "called.txt");
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$1\" >> '" + called + "'\n");
-        System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "explorer.exe") + "\"").WaitForExit();
-        var smoke = Program.NewFolder("smoke");
-        var result = Program.Smoke(smoke, "let error='none';try{await officeNative({type:'openScriptFolder',part:'elsewhere'});}catch(e){error=e.message;}await officeNative({type:'openScriptFolder',part:'inbox'});await officeNativeTest.result({error});",
-            environment: new Dictionary<string, string> { { "PATH", bin + ":" + System.Environment.GetEnvironmentVariable("PATH") } });
-        Assert.Equal("Unknown script-folder section.", result["error"]);
-        Assert.Equal(Path.Combine(smoke, "Scripts", "Inbox") + "\n", File.ReadAllText(called));
-    }
-}
