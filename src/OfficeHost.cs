@@ -305,9 +305,9 @@ internal partial class OfficeHost : Form {
         // Returns a completed task because Add expects an asynchronous action.
         Add(file,"Show writing folder",Keys.None,delegate{ Process.Start(new ProcessStartInfo("explorer.exe",Quote(DataFolder)){UseShellExecute=true}); return Task.FromResult(0); });
         if(Margin)Add(file,"Choose Script Folder…",Keys.None,async delegate{
-                // ChooseScriptFolder saves the path in script-folder.json, which Main reads on a
-                // later start, and the page is told afterwards so it can reload scripts.
-                if(await ChooseScriptFolder() is string) await View.CoreWebView2.ExecuteScriptAsync("margin && margin.scriptFolderChanged && margin.scriptFolderChanged()");
+            // ChooseScriptFolder saves the path in script-folder.json, which Main reads on a
+            // later start, and the page is told afterwards so it can reload scripts.
+            if(await ChooseScriptFolder() is string) await View.CoreWebView2.ExecuteScriptAsync("margin && margin.scriptFolderChanged && margin.scriptFolderChanged()");
         });
         Add(file,"Add to Open With",Keys.None,delegate{ RegisterOpenWith(); MessageBox.Show(this,"Added to Open With. Existing defaults were kept.",AppName); return Task.FromResult(0); });
         // Close goes through the FormClosing handler, which can still cancel it.

@@ -96,7 +96,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        const string Shim = "(()=>{const post=window.__webviewPost;if(!post||window.top!==window&&false)return;window.chrome=window.chrome||{};const listeners=[];" +
+        const string Shim = "(()=>{const post=window.__webviewPost;if(!post)return;window.chrome=window.chrome||{};const listeners=[];" +
             "chrome.webview={postMessage:m=>post(location.href,JSON.stringify(m)),addEventListener:(t,f)=>{if(t==='message')listeners.push(f);},removeEventListener:(t,f)=>{const i=listeners.indexOf(f);if(t==='message'&&i>=0)listeners.splice(i,1);}," +
             "__dispatch:data=>{const e=new MessageEvent('message',{data});for(const f of listeners.slice())f(e);}};})()";
         readonly IPage page;
