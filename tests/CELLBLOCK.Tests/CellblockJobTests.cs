@@ -14,10 +14,7 @@ public class CellblockJobTests
     public void FilesNamedOnTheCommandLineOpenInThePage()
     {
         var smoke = Smoke();
-        var script = Path.Combine(Program.NewFolder("script"), "test.js");
-        File.WriteAllText(script, "await officeNativeTest.result({books:[...document.querySelectorAll('#books option')].map(o=>o.textContent),saved:await cellblockFlush()});await officeNativeTest.quit();");
-        var files = string.Join(" ", Array.ConvertAll(new[] { "people.csv", "pairs.tsv", "plan.cellblock", "notes.txt" }, name => "\"" + Fixture(name) + "\""));
-        Program.Run(Program.Folder, "--smoke \"" + smoke + "\" --script \"" + script + "\" " + files);
+        Program.Smoke(smoke, "await officeNativeTest.result({saved:await cellblockFlush()});", null, null, Array.ConvertAll(new[] { "people.csv", "pairs.tsv", "plan.cellblock", "notes.txt" }, Fixture));
         var library = File.ReadAllText(Path.Combine(smoke, "workbooks.json"));
         foreach (var text in new[] { "\"people\"", "\"Smith, J\"", "\"pairs\"", "\"2\"", "\"plan\"", "\"Q2\"" }) Assert.Contains(text, library);
         Assert.DoesNotContain("\"notes\"", library);

@@ -48,10 +48,8 @@ await officeNativeTest.result({texts,refused});");
     public void FilesOnTheCommandLineAndTakeOpenFileReachTheEditor()
     {
         var smoke = Smoke();
-        var script = Path.Combine(Program.NewFolder("script"), "test.js");
-        File.WriteAllText(script, "const fromArgs=document.getElementById('editor').value;await margin.takeOpenFile(" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Fixture("draft.fdx")) + ");await officeNativeTest.result({fromArgs,taken:document.getElementById('editor').value,title:document.getElementById('title').value});await officeNativeTest.quit();");
-        Program.Run(Program.MarginFolder, "--smoke \"" + smoke + "\" --script \"" + script + "\" \"" + Fixture("outline.md") + "\"");
-        var result = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(smoke, "native-result.json")));
+        var result = Program.Smoke(smoke, "const fromArgs=document.getElementById('editor').value;await margin.takeOpenFile(" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Fixture("draft.fdx")) + ");await officeNativeTest.result({fromArgs,taken:document.getElementById('editor').value,title:document.getElementById('title').value});",
+            Program.MarginFolder, null, Fixture("outline.md"));
         Assert.Equal("# Heading\nbody text\n", result["fromArgs"]);
         Assert.Equal("Rain falls.\nBOB", result["taken"]);
         Assert.Equal("draft", result["title"]);

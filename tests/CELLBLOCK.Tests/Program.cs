@@ -32,13 +32,13 @@ static class Program
 
     static string AppName(string folder) { return File.Exists(Path.Combine(folder, "Margin Next.exe")) ? "Margin Next.exe" : "CELLBLOCK.exe"; }
 
-    /// <summary>Runs the script in the page of a smoke run in smoke and returns native-result.json.</summary>
-    internal static Dictionary<string, object> Smoke(string smoke, string script, string folder = null, IDictionary<string, string> environment = null)
+    /// <summary>Runs the script in the page of a smoke run in smoke, with the files named on the command line, and returns native-result.json.</summary>
+    internal static Dictionary<string, object> Smoke(string smoke, string script, string folder = null, IDictionary<string, string> environment = null, params string[] files)
     {
         var file = Path.Combine(NewFolder("script"), "test.js");
         File.WriteAllText(file, script + "\nawait officeNativeTest.quit();");
         File.Delete(Path.Combine(smoke, "native-result.json"));
-        Run(folder ?? Folder, "--smoke \"" + smoke + "\" --script \"" + file + "\"", environment);
+        Run(folder ?? Folder, "--smoke \"" + smoke + "\" --script \"" + file + "\"" + string.Concat(Array.ConvertAll(files, name => " \"" + name + "\"")), environment);
         var result = Path.Combine(smoke, "native-result.json");
         if (!File.Exists(result)) throw new Exception("No result. " + Read(smoke, "host-fatal.txt") + Read(smoke, "test-fatal.txt") + Read(smoke, "host.log"));
         return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(result));
