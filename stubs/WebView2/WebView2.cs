@@ -325,7 +325,9 @@ namespace Microsoft.Web.WebView2.WinForms
             base.OnKeyPress(e);
             if (char.IsControl(e.KeyChar)) return;
             var text = e.KeyChar.ToString();
-            Input(p => e.KeyChar < 127 ? p.Keyboard.PressAsync(text) : p.Keyboard.SendCharacterAsync(text));
+            // Beyond ASCII the keyboard layout has no key: the character is pressed as a key of its own, so the page gets its keydown as for any letter.
+            Input(async p => { if (e.KeyChar < 127) { await p.Keyboard.PressAsync(text); return; }
+                foreach (var type in new[] { "keyDown", "keyUp" }) await p.Client.SendAsync("Input.dispatchKeyEvent", new Dictionary<string, object> { { "type", type }, { "key", text }, { "text", text } }); });
         }
 
         Task input = Task.CompletedTask;
