@@ -18,6 +18,7 @@ static class Program
     internal static (int code, string errors) Run(string folder, string arguments, IDictionary<string, string> environment = null, int seconds = 60)
     {
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, AppName(folder)) + "\" " + arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = NewFolder("work") };
+        start.EnvironmentVariables["MONO_COM"] = "MS"; // as the README's start commands, for live data's COM marshaling
         if (environment != null) foreach (var pair in environment) start.EnvironmentVariables[pair.Key] = pair.Value;
         using (var process = Process.Start(start))
         {
