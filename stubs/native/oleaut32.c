@@ -32,15 +32,21 @@ static void Clear(VARIANT *value)
     memset(value, 0, sizeof *value);
 }
 
+static size_t Count(const SAFEARRAY *array)
+{
+    size_t count = 1;
+    for (unsigned i = 0; i < array->dims; i++) count *= array->bounds[i].cElements;
+    return count;
+}
+
 SAFEARRAY *SafeArrayCreate(uint16_t vt, unsigned dims, const SAFEARRAYBOUND *bounds)
 {
     if (vt != VT_VARIANT || dims == 0) return NULL;
-    size_t count = 1;
-    for (unsigned i = 0; i < dims; i++) count *= bounds[i].cElements;
     SAFEARRAY *array = malloc(sizeof(SAFEARRAY) + dims * sizeof(SAFEARRAYBOUND));
     if (!array) return NULL;
     array->dims = dims;
     memcpy(array->bounds, bounds, dims * sizeof(SAFEARRAYBOUND));
+    size_t count = Count(array);
     if (!(array->data = calloc(count ? count : 1, sizeof(VARIANT)))) { free(array); return NULL; }
     return array;
 }
@@ -48,9 +54,7 @@ SAFEARRAY *SafeArrayCreate(uint16_t vt, unsigned dims, const SAFEARRAYBOUND *bou
 HRESULT SafeArrayDestroy(SAFEARRAY *array)
 {
     if (!array) return S_OK;
-    size_t count = 1;
-    for (unsigned i = 0; i < array->dims; i++) count *= array->bounds[i].cElements;
-    for (size_t i = 0; i < count; i++) Clear(&array->data[i]);
+    for (size_t i = 0, count = Count(array); i < count; i++) Clear(&array->data[i]);
     free(array->data);
     free(array);
     return S_OK;
