@@ -49,6 +49,13 @@ internal partial class OfficeHost : Form
         // z-order: the button claims the top strip first and the viewer fills what remains.
         preview.Controls.Add(viewer);
         preview.Controls.Add(print);
+        preview.FormClosed += delegate
+        {
+            viewer.Dispose();
+            // Delete failures are ignored, so a file still locked when the preview closes leaves
+            // its folder behind.
+            try { Directory.Delete(folder, true); } catch { }
+        };
         // The window appears before the viewer is initialised, so for a moment it shows an empty
         // viewer and a print button that does nothing.
         preview.Show(this);
@@ -63,13 +70,6 @@ internal partial class OfficeHost : Form
         // The handler is attached only after initialisation, so CoreWebView2 is non-null whenever
         // it runs.
         print.Click += delegate { viewer.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System); };
-        preview.FormClosed += delegate
-        {
-            viewer.Dispose();
-            // Delete failures are ignored, so a file still locked when the preview closes leaves
-            // its folder behind.
-            try { Directory.Delete(folder, true); } catch { }
-        };
     }
 
     async Task<byte[]> printPdfAsync()
