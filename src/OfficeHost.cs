@@ -229,7 +229,7 @@ internal partial class OfficeHost : Form {
             bool firstInstance; Instance=new Mutex(true,@"Local\"+InstanceName,out firstInstance);
             // Only arguments that are not flags, not the smoke or script paths, and that name
             // existing files are kept, so missing paths are dropped silently.
-            var files=args.Where(a=>!a.StartsWith("--")&&a!=Smoke&&a!=TestScript).Where(File.Exists).ToArray();
+            var files=args.Where(a=>!a.StartsWith("--")).Where(File.Exists).Where(a=>Path.GetFullPath(a)!=Smoke&&Path.GetFullPath(a)!=TestScript).ToArray();
             if(!firstInstance){
                 // The holder may still be starting, so this polls up to 100 times at 100 ms, about
                 // ten seconds, for a window titled with the instance name.
