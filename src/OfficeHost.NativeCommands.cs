@@ -57,7 +57,7 @@ internal partial class OfficeHost : Form
    // Passing true to SetDataObject keeps the data on the clipboard after the app exits. The reply
    // reads both formats back.
    case "testClipboard": if(Smoke==null) break; var clip=new DataObject(); clip.SetData(DataFormats.UnicodeText,Get(b,"text","")); clip.SetData(DataFormats.Html,Get(b,"html","")); Clipboard.SetDataObject(clip,true); return new { text=Clipboard.GetText(TextDataFormat.UnicodeText), html=Clipboard.GetText(TextDataFormat.Html) };
-   case "testEditCommand": if(Smoke==null) break; var editCommand=Get(b,"command","").ToLowerInvariant(); if(!new[]{"undo","redo","cut","copy","paste","selectall"}.Contains(editCommand)) throw new Exception("Unknown edit command."); await Menu(editCommand); return true;
+   case "testEditCommand": if(Smoke==null) break; var editCommand=Get(b,"command","").ToLowerInvariant(); if(!new[]{"undo","redo","cut","copy","paste","selectall"}.Contains(editCommand)) throw new Exception("Unknown edit command."); await EditCommand(editCommand); return true;
    case "testClipboardRead": if(Smoke==null) break; return new { text=Clipboard.GetText(TextDataFormat.UnicodeText), html=Clipboard.GetText(TextDataFormat.Html) };
    case "testPrintSnapshots": if(Smoke==null) break; return new { files=PrintSnapshots.ToArray(), previews=OwnedForms.Count(f=>f.Tag as string=="OfficePrintPreview") };
    case "testClosePrintPreviews": if(Smoke==null) break; int closedPreviews=0; foreach(var form in OwnedForms.Where(f=>f.Tag as string=="OfficePrintPreview").ToArray()) { form.Close(); closedPreviews++; } return closedPreviews;

@@ -313,9 +313,9 @@ internal partial class OfficeHost : Form {
         // Close goes through the FormClosing handler, which can still cancel it.
         Add(file,"Close",Keys.Alt|Keys.F4,delegate{Close();return Task.FromResult(0);});
         var edit = new ToolStripMenuItem("&Edit"); strip.Items.Add(edit);
-        // Each name is lower-cased before Menu, so SelectAll becomes selectall; only Undo
+        // Each name is lower-cased before EditCommand, so SelectAll becomes selectall; only Undo
         // and Redo get shortcuts, and each lambda captures its own loop value.
-        foreach(string command in new[]{"Undo","Redo","Cut","Copy","Paste","SelectAll"}) Add(edit,command=="SelectAll"?"Select all":command,command=="Undo"?Keys.Control|Keys.Z:command=="Redo"?Keys.Control|Keys.Y:Keys.None,()=>Menu(command.ToLowerInvariant()));
+        foreach(string command in new[]{"Undo","Redo","Cut","Copy","Paste","SelectAll"}) Add(edit,command=="SelectAll"?"Select all":command,command=="Undo"?Keys.Control|Keys.Z:command=="Redo"?Keys.Control|Keys.Y:Keys.None,()=>EditCommand(command.ToLowerInvariant()));
         // The optional call makes Find a no-op when the page has no matching control.
         Add(edit,"Find",Keys.Control|Keys.F,()=>View.CoreWebView2.ExecuteScriptAsync("document.querySelector("+ToJson(Margin?"[data-action=find]":"[data-office=find]")+")?.click()"));
         // Setting MainMenuStrip lets the form route the menu shortcut keys to this strip.
