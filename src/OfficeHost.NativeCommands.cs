@@ -49,7 +49,7 @@ internal partial class OfficeHost : Form
     if(part!="inbox"&&part!="versions"&&part!="root") throw new Exception("Unknown script-folder section.");
     var partPath=part=="root"?ScriptFolder:Path.Combine(ScriptFolder,part=="inbox"?"Inbox":"Versions");
     Directory.CreateDirectory(partPath); Process.Start(new ProcessStartInfo("explorer.exe",Quote(partPath)){UseShellExecute=true}); return true;
-   case "print": { var bytes=await printPdfAsync(); await PrintView(bytes); return new { opened=true }; }
+   case "print": { var bytes=await PrintPdfAsync(); await PrintView(bytes); return new { opened=true }; }
    case "printFile": throw new Exception("Use the app's chunked print transfer.");
    // Path.GetFileName drops any directory part of the name, so "..\a.xlsx" becomes "a.xlsx" and
    // the file is always looked up under Smoke\Fixtures.

@@ -1,6 +1,6 @@
 /*
  * Prints the current WebView2 page to PDF, strips its metadata in the page itself and shows the
- * result in a preview window whose button opens the system print dialog. printPdfAsync produces
+ * result in a preview window whose button opens the system print dialog. PrintPdfAsync produces
  * the cleaned bytes that PrintView displays from a per-preview temporary folder. Closing is
  * intercepted: the first pass cancels and asks the page to flush its edits, and Close is called
  * again, with CloseAllowed set, only when that flush reports true. OpenPending drains PendingFiles
@@ -72,7 +72,7 @@ internal partial class OfficeHost : Form
         print.Click += delegate { viewer.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.System); };
     }
 
-    async Task<byte[]> printPdfAsync()
+    async Task<byte[]> PrintPdfAsync()
     {
         // With ReturnAsBase64, the whole PDF comes back as a base64 string in the data field of
         // the JSON response. preferCSSPageSize lets an @page size in the page's CSS override the
