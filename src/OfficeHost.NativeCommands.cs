@@ -53,7 +53,7 @@ internal partial class OfficeHost : Form
    case "printFile": throw new Exception("Use the app's chunked print transfer.");
    // Path.GetFileName drops any directory part of the name, so "..\a.xlsx" becomes "a.xlsx" and
    // the file is always looked up under Smoke\Fixtures.
-   case "testOpen": /* Exercises the production open/import path without a native open dialog. */ if(Smoke==null) break; var fixture=Path.Combine(Smoke,"Fixtures",Path.GetFileName(Get(b,"name",""))); var openedData=ReadOpen(fixture); return await Import(openedData);
+   case "testOpen": /* Exercises the production open/import path without a native open dialog. */ if(Smoke==null) break; var fixture=Path.Combine(Smoke,"Fixtures",Path.GetFileName(Get(b,"name",""))); return await Import(ReadOpen(fixture));
    // Passing true to SetDataObject keeps the data on the clipboard after the app exits. The reply
    // reads both formats back.
    case "testClipboard": if(Smoke==null) break; var clip=new DataObject(); clip.SetData(DataFormats.UnicodeText,Get(b,"text","")); clip.SetData(DataFormats.Html,Get(b,"html","")); Clipboard.SetDataObject(clip,true); return new { text=Clipboard.GetText(TextDataFormat.UnicodeText), html=Clipboard.GetText(TextDataFormat.Html) };

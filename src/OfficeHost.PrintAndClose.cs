@@ -169,11 +169,10 @@ internal partial class OfficeHost : Form
  root.OfficePrintPdf={clean,cleanBase64};
 })(globalThis);
 return {ok:true,base64:OfficePrintPdf.cleanBase64(" + ToJson(encoded) + @")};}catch(e){return {ok:false,error:String(e.message||e)};}})()";
-        var serializer = Json;
         // ExecuteScriptAsync returns the script's result serialized as JSON, so the returned
         // object arrives as a dictionary.
-        string preview = await View.CoreWebView2.ExecuteScriptAsync(script);
-        var value = serializer.Deserialize<Dictionary<string, object>>(preview);
+        string cleaned = await View.CoreWebView2.ExecuteScriptAsync(script);
+        var value = Json.Deserialize<Dictionary<string, object>>(cleaned);
         // Only a boolean true in ok counts as success; a missing or false ok throws with the
         // script's error text when there is one.
         if (value == null || !value.TryGetValue("ok", out object ok) || !Equals(ok, true))
