@@ -84,7 +84,7 @@ internal partial class OfficeHost : Form
     break;
    // A missing library file gives an empty library. If the check or the read fails,
    // LibraryWritable is set to false and the error is rethrown.
-   case "load": var root=Path.Combine(DataFolder,"workbooks.json"); if(File.Exists(root)){ try { CheckLibraryFile(root); return BeginRead(root,false); } catch { LibraryWritable=false; throw; } } return new { books=new object[0], activeId=(string)null };
+   case "load": var library=Path.Combine(DataFolder,"workbooks.json"); if(File.Exists(library)){ try { CheckLibraryFile(library); return BeginRead(library,false); } catch { LibraryWritable=false; throw; } } return new { books=new object[0], activeId=(string)null };
    case "save": throw new Exception("Use the app's chunked library transfer.");
    case "open": return PickOpen();
    case "beginWrite": return BeginWrite(b);

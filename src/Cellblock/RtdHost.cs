@@ -181,19 +181,19 @@ namespace Cellblock
             // IDs start at 1 per server, so 0 never names a topic, which Disconnect relies on;
             // checked makes overflow throw instead of reusing IDs.
             int id = checked(++provider.LastID);
-            string result = Guid.NewGuid().ToString("N");
+            string token = Guid.NewGuid().ToString("N");
             try
             {
                 // An object array marshals as a SAFEARRAY of VARIANTs, as ConnectData declares.
                 Array t = topics.Cast<object>().ToArray();
                 // True asks for new values; the value written back is not used.
-                bool flag = true;
-                object value = provider.Server.ConnectData(id, ref t, ref flag);
+                bool getNewValues = true;
+                object value = provider.Server.ConnectData(id, ref t, ref getNewValues);
                 if (provider.Callback.Disconnected) throw new InvalidOperationException();
-                var answer = Answer(result, value);
+                var answer = Answer(token, value);
                 // The token is registered only after a usable answer, so a rejected topic never
                 // appears in updates.
-                provider.Tokens.Add(id, result);
+                provider.Tokens.Add(id, token);
                 return answer;
             }
             catch
