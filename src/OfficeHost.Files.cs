@@ -188,7 +188,7 @@ internal partial class OfficeHost : Form
 			Transfers.Remove(token);
 			string cleanupWarning=null;
 			if(t.Kind=="printFile")try{var dir=Path.GetDirectoryName(t.Destination);Directory.Delete(dir,true);var root=Path.Combine(DataFolder,"Print");if(dir.StartsWith(root+"\\",StringComparison.OrdinalIgnoreCase)&&Directory.Exists(root)&&Directory.GetFileSystemEntries(root).Length==0)Directory.Delete(root,false);}catch(Exception error){cleanupWarning=error.Message;}
-			return(object)new{saved=true,warning=saveWarning?"Workbook library saved. Startup setting was not changed.":cleanupWarning};
+			return new{saved=true,warning=saveWarning?"Workbook library saved. Startup setting was not changed.":cleanupWarning};
 		},TaskScheduler.FromCurrentSynchronizationContext());
 	}
 	private Task PdfWindowFileUntilLoaded(string path)
@@ -269,8 +269,7 @@ internal partial class OfficeHost : Form
 			{
 				var folder=dialog.SelectedPath;result["path"]=folder;
 				var auto=Path.Combine(folder,"script.py");result["found"]=File.Exists(auto);
-				result["path"]=folder;
-				if(!File.Exists(auto)){var scripts=new DirectoryInfo(folder).GetFiles("*.py").Where(file=>(file.Attributes&FileAttributes.ReparsePoint)==0).ToArray();if(scripts.Length==0)throw new Exception("Add a Python script to that folder before choosing it.");var script=scripts.Length==1?scripts[0]:scripts.FirstOrDefault(delegate(System.IO.FileInfo file){return file.Name.ToLowerInvariant()=="macro.py";});if(script==null)throw new Exception("That folder has more than one Python script. Choose the order with startup.json or name one macro.py.");result["found"]=true;result["path"]=folder;result["script"]=script.Name;}else result["script"]="script.py";
+				if(!File.Exists(auto)){var scripts=new DirectoryInfo(folder).GetFiles("*.py").Where(file=>(file.Attributes&FileAttributes.ReparsePoint)==0).ToArray();if(scripts.Length==0)throw new Exception("Add a Python script to that folder before choosing it.");var script=scripts.Length==1?scripts[0]:scripts.FirstOrDefault(delegate(FileInfo file){return file.Name.ToLowerInvariant()=="macro.py";});if(script==null)throw new Exception("That folder has more than one Python script. Choose the order with startup.json or name one macro.py.");result["found"]=true;result["script"]=script.Name;}else result["script"]="script.py";
 			}
 			return Task.FromResult<object>(result);
 		}

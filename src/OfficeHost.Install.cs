@@ -90,7 +90,7 @@ partial class OfficeHost:Form{
   /// writer is ignored unless Committed is set, and an uncommitted write transfer deletes its
   /// partial file at Path.
   /// </summary>
-  public void Dispose(){try{if(Reader!=null)Reader.Dispose();}finally{try{if(Writer!=null)try{Writer.Dispose();}catch(System.Text.EncoderFallbackException){if(Committed)throw;}}finally{try{if(Stream!=null)Stream.Dispose();}finally{if(!Reading&&!Committed&&Path!=null&&File.Exists(Path))File.Delete(Path);}}}}}
+  public void Dispose(){try{if(Reader!=null)Reader.Dispose();}finally{try{if(Writer!=null)try{Writer.Dispose();}catch(EncoderFallbackException){if(Committed)throw;}}finally{try{if(Stream!=null)Stream.Dispose();}finally{if(!Reading&&!Committed&&Path!=null&&File.Exists(Path))File.Delete(Path);}}}}}
  sealed class InstanceRouter:NativeWindow,IDisposable{OfficeHost Host;
   /// <summary>
   /// Style 0 leaves the window invisible; it exists only to receive messages under the given

@@ -41,7 +41,7 @@ internal partial class OfficeHost : Form
         {
             Text = AppName + " — Print preview",
             Tag = "OfficePrintPreview",
-            Size = new System.Drawing.Size(1000, 800)
+            Size = new Size(1000, 800)
         };
         var viewer = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill };
         var print = new Button { Text = "Print…", Dock = DockStyle.Top, Height = 38 };

@@ -167,7 +167,7 @@ internal partial class OfficeHost : Form {
         try{
             using(var dlg=new Form{Text="Connect real-time data?",StartPosition=FormStartPosition.CenterParent,Size=new Size(610,390),MinimumSize=new Size(470,320),ShowInTaskbar=false,MinimizeBox=false,MaximizeBox=false}){
                 var top=new Label{Dock=DockStyle.Top,Height=86,Padding=new Padding(12),Text="Only connect if you trust this installed add-in. It runs on this PC and receives the topics below. It could send them online. Closing or switching workbooks disconnects the feed."};
-                var list=new TextBox{Dock=DockStyle.Fill,ReadOnly=true,Multiline=true,WordWrap=false,ScrollBars=ScrollBars.Both};list.Text="Local add-in: "+program+"\r\n"+string.Join("\r\n",System.Linq.Enumerable.Select(topics,(t,i)=>"Topic "+(i+1)+": "+ToJson(t)));
+                var list=new TextBox{Dock=DockStyle.Fill,ReadOnly=true,Multiline=true,WordWrap=false,ScrollBars=ScrollBars.Both};list.Text="Local add-in: "+program+"\r\n"+string.Join("\r\n",topics.Select((t,i)=>"Topic "+(i+1)+": "+ToJson(t)));
                 var panel=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=54,FlowDirection=FlowDirection.RightToLeft,Padding=new Padding(8)};
                 Button cancel=new Button{Text="Cancel",DialogResult=DialogResult.Cancel,AutoSize=true},ok=new Button{Text="Connect once",DialogResult=DialogResult.OK,AutoSize=true};
                 // Cancel is the accept button, the cancel button and the focused control, so
