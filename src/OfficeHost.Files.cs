@@ -149,7 +149,8 @@ internal partial class OfficeHost : Form
 		}
 		else if(kind=="printFile")
 		{
-			destination=Path.Combine(DataFolder,"Print",Guid.NewGuid().ToString("N"),"document.pdf");		}
+			destination=Path.Combine(DataFolder,"Print",Guid.NewGuid().ToString("N"),"document.pdf");
+		}
 		else
 		{
 			if(name!=Path.GetFileName(name)||string.IsNullOrWhiteSpace(name)||name=="."||name==".."||name.IndexOfAny(Path.GetInvalidFileNameChars())>=0)throw new Exception("Choose a filename without a folder path.");

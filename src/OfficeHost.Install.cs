@@ -83,7 +83,7 @@ partial class OfficeHost:Form{
  /// </summary>
  static void CopyTree(string src,string dst){if((File.GetAttributes(src)&FileAttributes.ReparsePoint)!=0)throw new Exception("Linked package folders are not supported.");Directory.CreateDirectory(dst);
   foreach(var f in Directory.GetFiles(src)){if((File.GetAttributes(f)&FileAttributes.ReparsePoint)!=0)throw new Exception("Linked package files are not supported.");File.Copy(f,Path.Combine(dst,Path.GetFileName(f)),false);}
-                foreach(var d in Directory.GetDirectories(src)){CopyTree(d,Path.Combine(dst,Path.GetFileName(d)));}}
+  foreach(var d in Directory.GetDirectories(src)){CopyTree(d,Path.Combine(dst,Path.GetFileName(d)));}}
  sealed class NativeTransfer:IDisposable{public string Token,Path,Destination,Kind,PreviousHash;public bool Reading,Binary,Committed;public long Offset;public FileStream Stream;public StreamReader Reader;public StreamWriter Writer;
   /// <summary>
   /// Each dispose step runs even if an earlier one throws. An encoder failure while flushing the

@@ -116,11 +116,11 @@ internal partial class OfficeHost : Form {
     [DllImport("user32.dll")] static extern bool AttachThreadInput(uint sourceThread, uint targetThread, bool attachNow);
     [DllImport("user32.dll", CharSet=CharSet.Auto)] static extern int GetWindowLong(IntPtr window, int index);
     [DllImport("kernel32.dll")] static extern uint GetCurrentThreadId();
+    [DllImport("shell32.dll")] static extern void SHChangeNotify(uint e, uint f, IntPtr a, IntPtr b);
     /// <summary>
     /// SetLastError is declared for IsWow64Process2 so a failed call can be inspected through
     /// Marshal.GetLastWin32Error.
     /// </summary>
-    [DllImport("shell32.dll")] static extern void SHChangeNotify(uint e, uint f, IntPtr a, IntPtr b);
     [DllImport("kernel32.dll", SetLastError=true)] static extern bool IsWow64Process2(IntPtr process, out ushort processMachine, out ushort nativeMachine);
     /// <summary>
     /// These statics are set once in Main before the form is created, and the form reads them from
