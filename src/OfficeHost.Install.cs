@@ -141,6 +141,5 @@ partial class OfficeHost:Form{
  /// Preview forms are recognised only by the Tag value "OfficePrintPreview".
  /// </summary>
  static bool IsPrintPreviewWindow(Form f){return Equals(f.Tag,"OfficePrintPreview");}
- static bool IsPrintPreviewForm(Form f){return Equals(f.Tag,"OfficePrintPreview");}
  void CloseForm(){Close();}
 } 
