@@ -100,7 +100,7 @@ partial class OfficeHost:Form{
   /// <summary>
   /// WM_COPYDATA goes to ReceiveFile; only messages it reports as handled skip default processing.
   /// </summary>
-  protected override void WndProc(ref Message message){if(message.Msg==0x004A/*WM_COPYDATA*/&&Host.ReceiveFile(ref message))return;base.WndProc(ref message);}
+  protected override void WndProc(ref Message message){if(message.Msg==WmCopyData&&Host.ReceiveFile(ref message))return;base.WndProc(ref message);}
   public void Dispose(){DestroyHandle();}}
  /// <summary>
  /// Any exception from Start is logged, saved to host-fatal.txt in smoke mode and shown, then

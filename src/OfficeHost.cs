@@ -110,6 +110,7 @@ internal partial class OfficeHost : Form {
     /// </summary>
     [DllImport("user32.dll", CharSet=CharSet.Unicode)] static extern IntPtr FindWindow(string cls, string title);
     [DllImport("user32.dll", CharSet=CharSet.Unicode)] static extern IntPtr SendMessageTimeout(IntPtr hwnd, uint msg, IntPtr wp, ref CopyData lp, uint flags, uint timeout, out IntPtr result);
+    const uint WmCopyData=74;
     [DllImport("user32.dll")] static extern bool SetForegroundWindow(IntPtr h);
     [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
@@ -243,7 +244,7 @@ internal partial class OfficeHost : Form {
                         // 10-character path sends 22 bytes. Delivery must finish within 5000 ms
                         // and the receiver must return 1; the first failure shows one message and
                         // skips the remaining files.
-                        try{ CopyData copy=new CopyData{Tag=(IntPtr)73,Size=(text.Length+1)*2,Data=unicode};const uint WmCopyData=74,SMTO_ABORTIFHUNG=2;IntPtr result,delivered=SendMessageTimeout(existing,WmCopyData,IntPtr.Zero,ref copy,SMTO_ABORTIFHUNG,5000,out result);if(delivered==IntPtr.Zero||result!=(IntPtr)1){MessageBox.Show(AppName+" is closing or did not receive the file. Open it again when the existing window is ready.",AppName);break;}}
+                        try{ CopyData copy=new CopyData{Tag=(IntPtr)73,Size=(text.Length+1)*2,Data=unicode};const uint SMTO_ABORTIFHUNG=2;IntPtr result,delivered=SendMessageTimeout(existing,WmCopyData,IntPtr.Zero,ref copy,SMTO_ABORTIFHUNG,5000,out result);if(delivered==IntPtr.Zero||result!=(IntPtr)1){MessageBox.Show(AppName+" is closing or did not receive the file. Open it again when the existing window is ready.",AppName);break;}}
                         finally{ Marshal.FreeHGlobal(unicode); }
                     }
                 } else MessageBox.Show(AppName+" is already opening. Use its existing window.",AppName);
