@@ -257,7 +257,7 @@ internal partial class OfficeHost : Form {
             Environment.ExitCode=1;
             // In smoke runs the exception text goes to host-fatal.txt in the smoke folder, which
             // is created first in case it does not exist yet.
-            if(Smoke!=null){Directory.CreateDirectory(Smoke);File.WriteAllText(Path.Combine(Smoke,"host-fatal.txt"),ex.ToString());}
+            SmokeStatus.Write(ex.ToString(),DataFolder,Smoke);
             // --install-to and --register failures go to standard error instead of a dialog; a
             // plain --install failure still shows the message box.
             if(args.Contains("--install-to")||args.Contains("--register")) Console.Error.WriteLine(ex);else MessageBox.Show(ex.Message,AppName+" could not open",MessageBoxButtons.OK,MessageBoxIcon.Error);

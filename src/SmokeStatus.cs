@@ -1,6 +1,6 @@
 /*
  * Records a startup failure where a smoke run looks for it: host-fatal.txt in the smoke folder.
- * Outside smoke runs the host log already holds the failure, so nothing more is written.
+ * Outside smoke runs nothing is written: the caller logs the failure or shows it.
  */
 using System.IO;
 
