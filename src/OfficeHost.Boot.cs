@@ -104,7 +104,7 @@ partial class OfficeHost : Form {
       id = Convert.ToInt64(m["id"]);
       var body = (Dictionary<string, object>)m["body"];
       object v = await NativeCommand(body);
-      View.CoreWebView2.PostWebMessageAsJson(ToJson(new { id = id, value = v }));
-    } catch(Exception ex) { Log.WriteLine(ex); View.CoreWebView2.PostWebMessageAsJson(ToJson(new { id = id, error = ex.Message })); }
+      Post(id, true, v);
+    } catch(Exception ex) { Log.WriteLine(ex); Post(id, false, ex.Message); }
   }
 }
