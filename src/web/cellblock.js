@@ -31,26 +31,11 @@ function render() {
 
 function select(r, c) { at = { r: Math.max(0, r), c: Math.max(0, c) }; editing = null; render(); }
 
-async function readAll(transfer) {
-  let text = '';
-  for (;;) { const chunk = await officeNative({ type: 'readChunk', token: transfer.nativeTransfer }); if (chunk.done) return text; text += chunk.text; }
-}
-
-async function write(kind, name, text, binary) {
-  const begun = await officeNative({ type: 'beginWrite', kind, name });
-  if (begun.cancelled) return null;
-  let data = text;
-  if (binary) { const bytes = new TextEncoder().encode(text); data = ''; for (let i = 0; i < bytes.length; i += 49152) data += btoa(String.fromCharCode(...bytes.subarray(i, i + 49152))); }
-  for (let offset = 0; offset < data.length; offset += 65536)
-    await officeNative({ type: 'writeChunk', token: begun.token, offset, text: data.slice(offset, offset + 65536) });
-  return officeNative({ type: 'finishWrite', token: begun.token, length: data.length });
-}
-
 let saving = Promise.resolve(true);
 function save() {
   return saving = saving.catch(() => {}).then(async () => {
     const text = JSON.stringify(library); dirty = false;
-    try { await write('save', 'workbooks.json', text, false); say('Saved.'); return true; }
+    try { await officeNativeWrite('save', 'workbooks.json', text, false); say('Saved.'); return true; }
     catch (error) { dirty = true; say(error.message); throw error; }
   });
 }
@@ -71,7 +56,7 @@ function parseDelimited(text, separator) {
 }
 
 window.officeNativeImport = async transfer => {
-  const raw = await readAll(transfer), name = transfer.name, extension = name.slice(name.lastIndexOf('.')).toLowerCase();
+  const raw = await officeNativeRead(transfer), name = transfer.name, extension = name.slice(name.lastIndexOf('.')).toLowerCase();
   const bytes = transfer.binary ? Uint8Array.from(atob(raw), ch => ch.charCodeAt(0)) : new TextEncoder().encode(raw);
   const text = () => new TextDecoder().decode(bytes).replace(/^\ufeff/, '');
   const title = name.slice(0, name.lastIndexOf('.')) || name;
@@ -95,7 +80,7 @@ const actions = {
   new() { remember(); const b = newBook('Book ' + (library.books.length + 1)); library.books.push(b); library.activeId = b.id; sheetIndex = 0; dirty = true; select(0, 0); },
   async open() { const picked = await officeNative({ type: 'open' }); if (picked) await officeNativeImport(picked); },
   save,
-  async export() { const b = book(), done = await write('export', b.name.replace(/[\\/:*?"<>|]/g, '_') + '.cellblock', JSON.stringify({ name: b.name, sheets: b.sheets }), true); say(done ? 'Saved a copy as ' + done.name + '.' : 'Save a copy was cancelled.'); return done; },
+  async export() { const b = book(), done = await officeNativeWrite('export', b.name.replace(/[\\/:*?"<>|]/g, '_') + '.cellblock', JSON.stringify({ name: b.name, sheets: b.sheets }), true); say(done ? 'Saved a copy as ' + done.name + '.' : 'Save a copy was cancelled.'); return done; },
   print() { return officeNative({ type: 'print' }); },
   undo() { restore(undo, redo); },
   redo() { restore(redo, undo); }
@@ -142,7 +127,7 @@ grid.addEventListener('paste', e => {
 (async () => {
   try {
     const loaded = await officeNative({ type: 'load' });
-    library = loaded && loaded.nativeTransfer ? JSON.parse(await readAll(loaded)) : loaded;
+    library = loaded && loaded.nativeTransfer ? JSON.parse(await officeNativeRead(loaded)) : loaded;
   } catch (error) { say(error.message); }
   if (!library || !Array.isArray(library.books)) library = { books: [], activeId: null };
   if (!library.books.length) library.books.push(newBook('Book 1'));

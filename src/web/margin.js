@@ -44,8 +44,7 @@ async function loadScripts() {
 }
 
 window.officeNativeImport = async transfer => {
-  let raw = '';
-  for (;;) { const chunk = await officeNative({ type: 'readChunk', token: transfer.nativeTransfer }); if (chunk.done) break; raw += chunk.text; }
+  const raw = await officeNativeRead(transfer);
   const text = transfer.binary ? new TextDecoder().decode(Uint8Array.from(atob(raw), ch => ch.charCodeAt(0))) : raw;
   try { return open(transfer.name, text.replace(/^\ufeff/, '')); } catch (error) { say(error.message); throw error; }
 };
@@ -61,13 +60,9 @@ const actions = {
   async open() { const picked = await officeNative({ type: 'open' }); if (picked) await officeNativeImport(picked); },
   save,
   async export() {
-    const name = title.value.replace(/[\\/:*?"<>|]/g, '_') + '.margin', bytes = new TextEncoder().encode(JSON.stringify({ title: title.value, text: editor.value }));
-    let data = ''; for (let i = 0; i < bytes.length; i += 49152) data += btoa(String.fromCharCode(...bytes.subarray(i, i + 49152)));
-    const begun = await officeNative({ type: 'beginWrite', kind: 'export', name });
-    if (begun.cancelled) { say('Save a copy was cancelled.'); return; }
-    for (let offset = 0; offset < data.length; offset += 65536) await officeNative({ type: 'writeChunk', token: begun.token, offset, text: data.slice(offset, offset + 65536) });
-    const done = await officeNative({ type: 'finishWrite', token: begun.token, length: data.length });
-    say('Saved a copy as ' + done.name + '.');
+    const name = title.value.replace(/[\\/:*?"<>|]/g, '_') + '.margin';
+    const done = await officeNativeWrite('export', name, JSON.stringify({ title: title.value, text: editor.value }), true);
+    say(done ? 'Saved a copy as ' + done.name + '.' : 'Save a copy was cancelled.');
   },
   print: () => marginDesktopPrint(),
   undo() { editor.focus(); document.execCommand('undo'); },
