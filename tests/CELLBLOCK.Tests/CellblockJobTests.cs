@@ -6,15 +6,14 @@ using Xunit;
 
 public class CellblockJobTests
 {
-    static string Fixture(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fixtures", name); }
-    static string Smoke() { var smoke = Program.NewFolder("smoke"); Directory.CreateDirectory(Path.Combine(smoke, "Fixtures")); File.Copy(Fixture("stock.xlsx"), Path.Combine(smoke, "Fixtures", "stock.xlsx")); return smoke; }
+    static string Smoke() { return Program.SmokeFolder("smoke", "stock.xlsx"); }
     const string SelectFirstCell = "const grid=document.getElementById('grid');grid.dispatchEvent(new MouseEvent('mousedown',{bubbles:true}));grid.querySelector('td[data-r=\"0\"][data-c=\"0\"]').dispatchEvent(new MouseEvent('mousedown',{bubbles:true}));const first=()=>grid.querySelector('td[data-r=\"0\"][data-c=\"0\"]').textContent;";
 
     [Fact]
     public void FilesNamedOnTheCommandLineOpenInThePage()
     {
         var smoke = Smoke();
-        Program.Smoke(smoke, "await officeNativeTest.result({saved:await cellblockFlush()});", null, null, Array.ConvertAll(new[] { "people.csv", "pairs.tsv", "plan.cellblock", "notes.txt" }, Fixture));
+        Program.Smoke(smoke, "await officeNativeTest.result({saved:await cellblockFlush()});", null, null, Array.ConvertAll(new[] { "people.csv", "pairs.tsv", "plan.cellblock", "notes.txt" }, Program.Fixture));
         var library = File.ReadAllText(Path.Combine(smoke, "workbooks.json"));
         foreach (var text in new[] { "\"people\"", "\"Smith, J\"", "\"pairs\"", "\"2\"", "\"plan\"", "\"Q2\"" }) Assert.Contains(text, library);
         Assert.DoesNotContain("\"notes\"", library);

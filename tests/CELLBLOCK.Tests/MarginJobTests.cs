@@ -6,14 +6,7 @@ using Xunit;
 
 public class MarginJobTests
 {
-    static string Fixture(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fixtures", name); }
-    static string Smoke(params string[] fixtures)
-    {
-        var smoke = Program.NewFolder("margin");
-        Directory.CreateDirectory(Path.Combine(smoke, "Fixtures"));
-        foreach (var name in fixtures) File.Copy(Fixture(name), Path.Combine(smoke, "Fixtures", name));
-        return smoke;
-    }
+    static string Smoke(params string[] fixtures) { return Program.SmokeFolder("margin", fixtures); }
     static Dictionary<string, object> Run(string smoke, string script, IDictionary<string, string> environment = null) { return Program.Smoke(smoke, script, Program.MarginFolder, environment); }
     const string Type = "const editor=document.getElementById('editor');editor.focus();editor.value=TEXT;editor.dispatchEvent(new Event('input'));";
 
@@ -48,8 +41,8 @@ await officeNativeTest.result({texts,refused});");
     public void FilesOnTheCommandLineAndTakeOpenFileReachTheEditor()
     {
         var smoke = Smoke();
-        var result = Program.Smoke(smoke, "const fromArgs=document.getElementById('editor').value;await margin.takeOpenFile(" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Fixture("draft.fdx")) + ");await officeNativeTest.result({fromArgs,taken:document.getElementById('editor').value,title:document.getElementById('title').value});",
-            Program.MarginFolder, null, Fixture("outline.md"));
+        var result = Program.Smoke(smoke, "const fromArgs=document.getElementById('editor').value;await margin.takeOpenFile(" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Program.Fixture("draft.fdx")) + ");await officeNativeTest.result({fromArgs,taken:document.getElementById('editor').value,title:document.getElementById('title').value});",
+            Program.MarginFolder, null, Program.Fixture("outline.md"));
         Assert.Equal("# Heading\nbody text\n", result["fromArgs"]);
         Assert.Equal("Rain falls.\nBOB", result["taken"]);
         Assert.Equal("draft", result["title"]);

@@ -14,6 +14,17 @@ static class Program
 
     internal static string NewFolder(string name) { var folder = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
 
+    internal static string Fixture(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fixtures", name); }
+
+    /// <summary>A new smoke folder with copies of the named fixtures in its Fixtures folder, where testOpen looks.</summary>
+    internal static string SmokeFolder(string name, params string[] fixtures)
+    {
+        var smoke = NewFolder(name);
+        Directory.CreateDirectory(Path.Combine(smoke, "Fixtures"));
+        foreach (var fixture in fixtures) File.Copy(Fixture(fixture), Path.Combine(smoke, "Fixtures", fixture));
+        return smoke;
+    }
+
     /// <summary>Runs the program with the arguments and returns its exit code and standard error.</summary>
     internal static (int code, string errors) Run(string folder, string arguments, IDictionary<string, string> environment = null, int seconds = 60)
     {
